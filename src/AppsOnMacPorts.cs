@@ -227,11 +227,16 @@ namespace DrataFen {
         }
 
         static string SerialInstance() {
+            return PciInstance("VEN_1AF4&DEV_1043", "VEN_1AF4&DEV_1003");
+        }
+
+        // The instance of a PCI device whose id starts with one of the given prefixes, or null.
+        internal static string PciInstance(params string[] prefixes) {
             using (var pci = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Enum\PCI")) {
                 if (pci == null) return null;
                 // Only the first instance of the first matching device is used.
                 foreach (string device in pci.GetSubKeyNames())
-                    if (device.StartsWith("VEN_1AF4&DEV_1043", StringComparison.OrdinalIgnoreCase) || device.StartsWith("VEN_1AF4&DEV_1003", StringComparison.OrdinalIgnoreCase))
+                    if (Array.Exists(prefixes, prefix => device.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
                         using (var instances = pci.OpenSubKey(device))
                             if (instances != null)
                                 foreach (string instance in instances.GetSubKeyNames())

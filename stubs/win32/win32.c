@@ -1,0 +1,226 @@
+/*
+ * Stand-in for Windows (kernel32, user32, advapi32, dwmapi) so that DrataFen Tools run under Mono
+ * here. It is not Windows: it holds only the functions that src/ imports, answering plainly from
+ * its own state. Devices are files or ptys in $DRATAFEN_DEVICES; there is no display adapter and
+ * no window; the clock is never touched; the only account that signs in is $DRATAFEN_ACCOUNT
+ * (user:password).
+ */
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <unistd.h>
+#include <sys/syscall.h>
+
+typedef int BOOL;
+typedef uint16_t WCHAR;
+typedef void *HANDLE;
+
+#define INVALID_HANDLE ((HANDLE)(intptr_t)-1)
+#define NOT_SUPPORTED 50
+
+static HANDLE fake(void) { static intptr_t next = 0x1000; return (HANDLE)(next += 4); }
+
+/* UTF-16 from Mono to UTF-8; NULL gives an empty string. */
+static void narrow(const WCHAR *from, char *to, size_t size) {
+    size_t n = 0;
+    for (; from && *from && n + 4 < size; from++) {
+        unsigned c = *from;
+        if (c < 0x80) to[n++] = (char)c;
+        else if (c < 0x800) { to[n++] = 0xC0 | c >> 6; to[n++] = 0x80 | (c & 63); }
+        else { to[n++] = 0xE0 | c >> 12; to[n++] = 0x80 | (c >> 6 & 63); to[n++] = 0x80 | (c & 63); }
+    }
+    to[n] = 0;
+}
+
+static void widen(const char *from, WCHAR *to, size_t size) {
+    size_t n = 0;
+    for (; *from && n + 1 < size; from++) to[n++] = (unsigned char)*from;
+    to[n] = 0;
+}
+
+/* Where \\.\Global\NAME lives here; 0 when the name is no such device. */
+static int device(const char *name, char *path, size_t size) {
+    const char *prefix = "\\\\.\\Global\\";
+    const char *folder = getenv("DRATAFEN_DEVICES");
+    if (strncmp(name, prefix, strlen(prefix)) == 0) name += strlen(prefix);
+    else if (strchr(name, '\\')) return 0;
+    snprintf(path, size, "%s/%s", folder ? folder : ".", name);
+    return 1;
+}
+
+/* kernel32 */
+
+/* Opens the device through Mono's own File.Open, so that Mono's FileStream accepts the handle. */
+HANDLE CreateFileW(const WCHAR *name, uint32_t wanted, uint32_t share, void *security,
+    uint32_t disposition, uint32_t flags, HANDLE template) {
+    char utf8[4096], path[4200];
+    narrow(name, utf8, sizeof utf8);
+    if (!device(utf8, path, sizeof path) || access(path, F_OK) != 0) { errno = 2; return INVALID_HANDLE; }
+    if (access(path, R_OK | W_OK) != 0) { errno = 5; return INVALID_HANDLE; }
+    void *(*domain_get)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
+    void *(*corlib)(void) = dlsym(RTLD_DEFAULT, "mono_get_corlib");
+    void *(*class_from_name)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*method)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+    void *(*string_new)(void *, const char *) = dlsym(RTLD_DEFAULT, "mono_string_new");
+    void *(*invoke)(void *, void *, void **, void **) = dlsym(RTLD_DEFAULT, "mono_runtime_invoke");
+    void *(*unbox)(void *) = dlsym(RTLD_DEFAULT, "mono_object_unbox");
+    if (!domain_get || !corlib || !class_from_name || !method || !string_new || !invoke || !unbox) {
+        errno = 5;
+        return INVALID_HANDLE;
+    }
+    void *image = corlib();
+    void *file = class_from_name(image, "System.IO", "File");
+    void *stream_class = class_from_name(image, "System.IO", "FileStream");
+    void *safe = class_from_name(image, "System.Runtime.InteropServices", "SafeHandle");
+    void *gc = class_from_name(image, "System", "GC");
+    /* Windows' access, share and disposition values are FileAccess's, FileShare's and FileMode's. */
+    int mode = (int)disposition, how = (wanted >> 31 & 1) | (wanted >> 29 & 2), shared = (int)(share & 7);
+    void *exception = NULL;
+    void *args[4] = { string_new(domain_get(), path), &mode, &how, &shared };
+    void *stream = invoke(method(file, "Open", 4), NULL, args, &exception);
+    if (exception || !stream) { errno = 5; return INVALID_HANDLE; }
+    void *handle = invoke(method(stream_class, "get_SafeFileHandle", 0), stream, NULL, &exception);
+    intptr_t value = *(intptr_t *)unbox(invoke(method(safe, "DangerousGetHandle", 0), handle, NULL, &exception));
+    invoke(method(safe, "SetHandleAsInvalid", 0), handle, NULL, &exception);
+    void *finalized[1] = { stream };
+    invoke(method(gc, "SuppressFinalize", 1), NULL, finalized, &exception);
+    return (HANDLE)value;
+}
+
+HANDLE CreateFile(const WCHAR *name, uint32_t wanted, uint32_t share, void *security,
+    uint32_t disposition, uint32_t flags, HANDLE template) {
+    return CreateFileW(name, wanted, share, security, disposition, flags, template);
+}
+
+uint32_t QueryDosDeviceW(const WCHAR *name, WCHAR *target, uint32_t size) {
+    char utf8[4096], path[4200];
+    narrow(name, utf8, sizeof utf8);
+    if (!device(utf8, path, sizeof path) || access(path, F_OK) != 0 || size < 2) { errno = 2; return 0; }
+    widen(path, target, size - 1);
+    size_t n = 0;
+    while (target[n]) n++;
+    target[n + 1] = 0;
+    return (uint32_t)n + 2;
+}
+
+HANDLE OpenThread(uint32_t access, BOOL inherit, uint32_t thread) { return fake(); }
+uint32_t GetCurrentThreadId(void) { return (uint32_t)syscall(SYS_gettid); }
+/* No I/O here is cancelled: 1168 is ERROR_NOT_FOUND. */
+BOOL CancelSynchronousIo(HANDLE thread) { errno = 1168; return 0; }
+/* Succeeds without touching this machine's clock. */
+BOOL SetSystemTime(const void *time) { return 1; }
+HANDLE GetCurrentProcess(void) { return INVALID_HANDLE; }
+BOOL CloseHandle(HANDLE handle) { return 1; }
+
+/* user32: displays. There is no display adapter, so these fail as Windows does without one. */
+
+BOOL EnumDisplayDevicesW(const WCHAR *device, uint32_t index, void *info, uint32_t flags) { return 0; }
+BOOL EnumDisplaySettingsW(const WCHAR *device, int index, void *mode) { return 0; }
+int ChangeDisplaySettingsExW(const WCHAR *device, void *mode, HANDLE window, uint32_t flags, void *parameter) {
+    return -1;      /* DISP_CHANGE_FAILED */
+}
+int SetDisplayConfig(uint32_t paths, void *path_array, uint32_t modes, void *mode_array, uint32_t flags) {
+    return NOT_SUPPORTED;
+}
+int GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) {
+    *paths = *modes = 0;
+    return NOT_SUPPORTED;
+}
+int QueryDisplayConfig(uint32_t flags, uint32_t *paths, void *path_array, uint32_t *modes, void *mode_array, void *topology) {
+    return NOT_SUPPORTED;
+}
+int DisplayConfigGetDeviceInfo(void *info) { return NOT_SUPPORTED; }
+int DisplayConfigSetDeviceInfo(void *info) { return NOT_SUPPORTED; }
+
+/* user32: clipboard, windows and input. There are no windows of Windows' own here. */
+
+static uint32_t clipboard;
+/* The clipboard itself is Mono's; its sequence number moves on every call. */
+uint32_t GetClipboardSequenceNumber(void) { return __sync_add_and_fetch(&clipboard, 1); }
+
+HANDLE FindWindowW(const WCHAR *class_name, const WCHAR *window_name) { errno = 2; return NULL; }
+HANDLE FindWindow(const WCHAR *class_name, const WCHAR *window_name) { return FindWindowW(class_name, window_name); }
+intptr_t SendMessageTimeout(HANDLE window, int message, intptr_t wparam, void *lparam,
+    uint32_t flags, uint32_t timeout, intptr_t *result) {
+    *result = 0;
+    errno = 1400;   /* ERROR_INVALID_WINDOW_HANDLE */
+    return 0;
+}
+uint32_t GetWindowThreadProcessId(HANDLE window, uint32_t *process) { *process = 0; return 0; }
+BOOL ChangeWindowMessageFilterEx(HANDLE window, uint32_t message, uint32_t action, void *status) { return 1; }
+void mouse_event(uint32_t flags, int dx, int dy, uint32_t data, uintptr_t extra) { }
+
+/* Takes the events and says how many. */
+uint32_t SendInput(uint32_t count, const void *inputs, int size) { return count; }
+
+/* A cursor that shows, where Mono has no pointer of its own to ask. */
+BOOL GetCursorInfo(int32_t *info) {
+    info[1] = 1;    /* CURSOR_SHOWING */
+    return 1;
+}
+
+typedef BOOL (*EnumWindowsProc)(HANDLE, intptr_t);
+BOOL EnumWindows(EnumWindowsProc callback, intptr_t parameter) { return 1; }
+BOOL IsWindowVisible(HANDLE window) { return 0; }
+BOOL IsIconic(HANDLE window) { return 0; }
+int GetWindowTextW(HANDLE window, WCHAR *text, int size) { if (size > 0) text[0] = 0; return 0; }
+BOOL GetWindowRect(HANDLE window, int32_t *rect) { memset(rect, 0, 16); return 1; }
+int32_t GetWindowLongW(HANDLE window, int index) { return 0; }
+HANDLE GetForegroundWindow(void) { return NULL; }
+BOOL SetForegroundWindow(HANDLE window) { return 1; }
+BOOL PostMessageW(HANDLE window, uint32_t message, intptr_t wparam, intptr_t lparam) { return 1; }
+BOOL MoveWindow(HANDLE window, int x, int y, int width, int height, BOOL repaint) { return 1; }
+BOOL ShowWindow(HANDLE window, int how) { return 0; }
+
+/* The input desktop is always the user's own, "Default". */
+HANDLE OpenInputDesktop(uint32_t flags, BOOL inherit, uint32_t access) { return fake(); }
+BOOL GetUserObjectInformationW(HANDLE object, int index, WCHAR *info, uint32_t size, uint32_t *needed) {
+    *needed = 16;
+    if (size < 16) { errno = 122; return 0; }     /* ERROR_INSUFFICIENT_BUFFER */
+    widen("Default", info, size / 2);
+    return 1;
+}
+BOOL CloseDesktop(HANDLE desktop) { return 1; }
+
+/* dwmapi: no window is cloaked. */
+int DwmGetWindowAttribute(HANDLE window, uint32_t attribute, void *value, uint32_t size) {
+    memset(value, 0, size);
+    return 0;
+}
+
+/* advapi32 */
+
+/* The manager opens; no service is registered with it (1060, ERROR_SERVICE_DOES_NOT_EXIST). */
+HANDLE OpenSCManagerW(const WCHAR *machine, const WCHAR *database, uint32_t access) { return fake(); }
+HANDLE OpenServiceW(HANDLE manager, const WCHAR *name, uint32_t access) { errno = 1060; return NULL; }
+BOOL QueryServiceStatus(HANDLE service, int32_t *status) { errno = 6; return 0; }
+BOOL CloseServiceHandle(HANDLE handle) { return 1; }
+
+BOOL OpenProcessToken(HANDLE process, uint32_t access, HANDLE *token) { *token = fake(); return 1; }
+BOOL LookupPrivilegeValueW(const WCHAR *system, const WCHAR *name, int64_t *luid) {
+    char utf8[256];
+    narrow(name, utf8, sizeof utf8);
+    if (strcmp(utf8, "SeSystemtimePrivilege") != 0) { errno = 1313; return 0; }    /* ERROR_NO_SUCH_PRIVILEGE */
+    *luid = 12;
+    return 1;
+}
+BOOL AdjustTokenPrivileges(HANDLE token, BOOL disable_all, void *state, uint32_t length, void *previous, uint32_t *returned) {
+    return 1;
+}
+
+/* Signs in only the account that $DRATAFEN_ACCOUNT names; anything else is 1326, ERROR_LOGON_FAILURE. */
+BOOL LogonUserW(const WCHAR *user, const WCHAR *domain, const WCHAR *password, uint32_t type,
+    uint32_t provider, HANDLE *token) {
+    char given[1024], name[512], secret[512];
+    const char *account = getenv("DRATAFEN_ACCOUNT");
+    narrow(user, name, sizeof name);
+    narrow(password, secret, sizeof secret);
+    snprintf(given, sizeof given, "%s:%s", name, secret);
+    *token = NULL;
+    if (!account || !*name || strcmp(account, given) != 0) { errno = 1326; return 0; }
+    *token = fake();
+    return 1;
+}
