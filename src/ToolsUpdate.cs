@@ -11,7 +11,7 @@ namespace DrataFen {
     /// then its install.cmd replaces the tools, while --watch shows how that goes.
     /// </summary>
     internal static class ToolsUpdate {
-        private const string Ended = "DrataFen Tools' installer ended with exit code ";
+        private const string Ended = "The installer ended with exit code ";
 
         public static string Begin() {
             string folder = Path.Combine(Path.GetTempPath(), "DrataFen Tools update " + Guid.NewGuid().ToString("N"));

@@ -98,7 +98,7 @@ namespace DrataFen {
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "dratafen-tests-" + Process.GetCurrentProcess().Id);
         public readonly string Devices, Home, Tools, Temp, Registry;
-        public readonly Pty Port, Events, Commands;
+        public readonly Pty Port;
         public readonly string LeftOverUndo;
 
         private Guest() {
@@ -108,6 +108,14 @@ namespace DrataFen {
             Temp = Folder("temp");
             Registry = Folder("registry");
             Folder("home/Desktop");
+            // Classes tested here directly share the tray's registry and devices.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Registry);
+            Environment.SetEnvironmentVariable("DRATAFEN_DEVICES", Devices);
+            // The virtio GPU and serial devices, as Windows lists them.
+            foreach (string device in new[] { "VEN_1AF4&DEV_1050&SUBSYS_11001AF4&REV_01", "VEN_1AF4&DEV_1043&SUBSYS_11001AF4&REV_01" })
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(
+                    @"SYSTEM\CurrentControlSet\Enum\PCI\" + device + @"\3&267a616a&0&10"))
+                    key.SetValue("Service", "device");
             string built = Path.GetDirectoryName(typeof(Connection).Assembly.Location);
             foreach (string file in new[] { "DrataFenTools.exe", "version.txt" })
                 File.Copy(Path.Combine(built, file), Path.Combine(Tools, file));
@@ -116,8 +124,6 @@ namespace DrataFen {
             Directory.CreateDirectory(Path.GetDirectoryName(LeftOverUndo));
             File.WriteAllText(LeftOverUndo, "taskbar\n");
             Port = new Pty(Path.Combine(Devices, "com.melsavel.dratafen.agent"));
-            Events = new Pty(Path.Combine(Devices, "com.melsavel.dratafen.apps-on-mac.events"));
-            Commands = new Pty(Path.Combine(Devices, "com.melsavel.dratafen.apps-on-mac.commands"));
             Start(Path.Combine(Tools, "DrataFenTools.exe"));
             Port.Expect(line => line.StartsWith("hostname "), 60);
         }
@@ -170,10 +176,38 @@ namespace DrataFen {
             return Poll(line => line.StartsWith("log ") && line.Contains(text), seconds);
         }
 
-        public string CommandsLog() {
+        // Waits for a stand-in Windows program to record a command line with this in it.
+        public string Recorded(string text, int seconds = 20) {
             string file = Path.Combine(Devices, "commands.log");
-            return File.Exists(file) ? File.ReadAllText(file) : "";
+            string log = "";
+            for (DateTime until = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < until; Thread.Sleep(100)) {
+                log = File.Exists(file) ? File.ReadAllText(file) : "";
+                if (log.Contains(text)) return log;
+            }
+            throw new Xunit.Sdk.XunitException("not recorded: " + text + "; recorded: " + log);
         }
+
+        // The guest's clipboard, as another Windows program holds it: one thread of this process
+        // with a message loop, so that it can answer the tray.
+        public T Clipboard<T>(Func<T> work) {
+            lock (this) {
+                if (clipboard == null) {
+                    ManualResetEvent ready = new ManualResetEvent(false);
+                    Thread thread = new Thread(delegate() {
+                        clipboard = new System.Windows.Forms.Control();
+                        IntPtr handle = clipboard.Handle;
+                        ready.Set();
+                        System.Windows.Forms.Application.Run();
+                    }) { IsBackground = true };
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.Start();
+                    ready.WaitOne();
+                }
+            }
+            return (T)clipboard.Invoke(work);
+        }
+
+        private System.Windows.Forms.Control clipboard;
 
         public static string B64(string text) {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
