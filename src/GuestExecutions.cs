@@ -106,9 +106,9 @@ namespace DrataFen {
         }
 
         private void Follow(string id, Process process, long started) {
-            Thread error = new Thread(delegate() { Stream(id, process.StandardError.BaseStream, started); }) { IsBackground = true };
+            Thread error = new Thread(delegate() { Forward(id, process.StandardError.BaseStream, started); }) { IsBackground = true };
             error.Start();
-            Stream(id, process.StandardOutput.BaseStream, started);
+            Forward(id, process.StandardOutput.BaseStream, started);
             error.Join();
             process.WaitForExit();
             bool mine;
@@ -121,7 +121,7 @@ namespace DrataFen {
             process.Dispose();
         }
 
-        private void Stream(string id, Stream output, long started) {
+        private void Forward(string id, Stream output, long started) {
             byte[] buffer = new byte[Chunk];
             int count;
             try {
