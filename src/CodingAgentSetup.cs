@@ -35,7 +35,7 @@ namespace DrataFen {
                     { "registered", registered }
                 };
             }
-            return "agent-status " + Convert.ToBase64String(Encoding.UTF8.GetBytes(MCPWire.JSON().Serialize(status)));
+            return "agent-status " + MCPWire.Base64(MCPWire.JSON().Serialize(status));
         }
 
         public static Result Run(string agent, bool remove) {

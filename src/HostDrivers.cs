@@ -50,7 +50,7 @@ namespace DrataFen {
                 else if (name == "Class Name") package["class"] = value;
                 else if (name == "Driver Version") package["version"] = value;
             }
-            return "host-drivers " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(MCPWire.JSON().Serialize(packages)));
+            return "host-drivers " + MCPWire.Base64(MCPWire.JSON().Serialize(packages));
         }
 
         // Deletes each named package, oemNN.inf, split by spaces; for each 'ok' or why not.
@@ -65,7 +65,7 @@ namespace DrataFen {
                 int exit = Pnputil("/delete-driver " + name, out output);
                 results[name] = exit == 0 ? "ok" : Failure(exit, output);
             }
-            return "host-drivers-prune-result " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(MCPWire.JSON().Serialize(results)));
+            return "host-drivers-prune-result " + MCPWire.Base64(MCPWire.JSON().Serialize(results));
         }
 
         // Runs pnputil and gives its exit code, with what it wrote.

@@ -150,7 +150,7 @@ namespace DrataFen {
                 if (folder == null || !File.Exists(Path.Combine(folder, "install.cmd"))) return null;
                 Log.Write("updating DrataFen Tools");
                 ToolsUpdate.Install(folder);
-                return "service update " + Convert.ToBase64String(utf8.GetBytes(folder));
+                return "service update " + MCPWire.Base64(folder);
             }
             if (line == "gpu 3d" || line == "gpu 2d") {
                 bool threeD = line == "gpu 3d";
