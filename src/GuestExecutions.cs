@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Principal;
-using System.Text;
 using System.Threading;
 
 namespace DrataFen {
@@ -19,7 +18,6 @@ namespace DrataFen {
         /// </summary>
         private const int Chunk = 48 * 1024;
 
-        private readonly UTF8Encoding utf8 = new UTF8Encoding(false);
         private readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
         private readonly Dictionary<string, Process> running = new Dictionary<string, Process>();
         /// <summary>
@@ -67,7 +65,7 @@ namespace DrataFen {
                 };
                 process = Process.Start(info);
             } catch (Exception failure) {
-                lines.Enqueue("exec-result " + id + " failed " + Convert.ToBase64String(utf8.GetBytes(failure.Message)));
+                lines.Enqueue("exec-result " + id + " failed " + MCPWire.Base64(failure.Message));
                 return;
             }
             // Nothing is typed into a command; a closed input ends one that waits for it.
