@@ -12,6 +12,8 @@ namespace DrataFen {
             Assert.Equal("hello 1.0", guest.Port.Expect(line => line.StartsWith("hello ")));
             string features = guest.Port.Expect(line => line.StartsWith("features "));
             Assert.Contains(" mcp ", features);
+            // The stand-in's second display output is connected.
+            Assert.EndsWith(" displays", features);
             string config = guest.Port.Expect(line => line.StartsWith("agent-config "));
             Assert.Contains("\"--mcp\"", Guest.Text(config.Substring(13)));
             guest.Port.Expect(line => line.StartsWith("hostname "));

@@ -38,23 +38,27 @@ namespace DrataFen {
         }
 
         [Fact]
-        public void TheGpuDriverIsSwitchedAndTheDesktopRestartedWhenNoDisplayShows() {
+        public void TheGpuDriverIsSwitchedAndTheDesktopRestartedWhenItsDisplayDoesNotShow() {
             string package = Directory.CreateDirectory(Path.Combine(guest.Tools, "drivers", "gpu-3d")).FullName;
-            File.WriteAllText(Path.Combine(package, "triton.inf"), "[Version]\nClass=Display\n");
+            File.WriteAllText(Path.Combine(package, "triton.inf"), "[Version]\nClass=Display\nDriverDesc=\"Triton VirtIO GPU 3D\"\n");
             guest.Port.Send("gpu 3d");
-            Assert.Contains("the 3D driver is installed; the 3D display didn't show, even with the desktop restarted; ",
-                guest.Logged("gpu: ", 30));
+            Assert.Matches("the 3D driver is installed; the 3D display shows after [0-9]+ s; ", guest.Logged("gpu: ", 30));
             guest.Recorded("pnputil.exe /add-driver " + Path.Combine(package, "triton.inf") + " /install");
-            guest.Recorded(@"pnputil.exe /restart-device PCI\ven_1af4&dev_1050");
             guest.Port.Send("gpu 2d");
             Assert.StartsWith("log gpu: the 2D driver wasn't installed: no driver package in ", guest.Logged("gpu: "));
+            // A package that names no display driver leaves the 3D one running.
+            package = Directory.CreateDirectory(Path.Combine(guest.Tools, "drivers", "gpu-2d")).FullName;
+            File.WriteAllText(Path.Combine(package, "viogpudo.inf"), "[Version]\nClass=Display\n");
+            guest.Port.Send("gpu 2d");
+            Assert.Contains("the 2D driver is installed; the 2D display didn't show, even with the desktop restarted; ",
+                guest.Logged("gpu: ", 30));
+            guest.Recorded(@"pnputil.exe /restart-device PCI\ven_1af4&dev_1050");
         }
 
         [Fact]
-        public void RepairRestartsADesktopWithoutDisplay() {
+        public void RepairPutsTheLastSizeBackOnAShownDisplay() {
             guest.Port.Send("repair-display");
-            Assert.StartsWith("repair-display-result no virtio GPU display showed, so the desktop restarted; the last size: ",
-                guest.Poll("repair-display-result "));
+            Assert.StartsWith("repair-display-result the last size: ", guest.Poll("repair-display-result "));
         }
 
         [Fact]

@@ -131,13 +131,19 @@ namespace DrataFen {
         }
 
         [Fact]
-        public void DisplaysAreAskedForAndLogged() {
+        public void DisplaysAreSizedScaledAndArranged() {
             guest.Port.Send("displays 1 1 1920 1080 150 0 0");
-            guest.Logged("displays: no virtio GPU display, no scale");
+            Assert.EndsWith("displays: now 1920x1080, scale 150%", guest.Logged("displays: now"));
             guest.Port.Send("display 1600 900");
-            Assert.Contains("display: no virtio GPU display", guest.Logged("display: "));
+            Assert.EndsWith("display: now 1600x900", guest.Logged("display: "));
             guest.Port.Send("displays 2 2 1920 1080 100 0 0 1280 720 100 1920 0");
-            Assert.Contains("displays-layout 2 0", guest.Poll("displays-layout 2"));
+            Assert.EndsWith("shown now: ok; placed; 1: scale 100%, 2: scale 100% already", guest.Logged("displays: shown"));
+            Assert.Equal("displays-layout 2 2 0 0 0 1920 1080 1 1920 0 1280 720", guest.Poll("displays-layout 2"));
+            guest.Port.Send("display 1600 900");
+            Assert.EndsWith("display: shown; placed; 2: scale 100% already", guest.Logged("display: "));
+            // One display again: the second is switched off.
+            guest.Port.Send("displays 3 1 1600 900 0 0 0");
+            Assert.Equal("displays-layout 3 1 0 0 0 1600 900", guest.Poll("displays-layout 3"));
         }
 
         [Fact]

@@ -1,12 +1,13 @@
 /*
  * Stand-in for Windows (kernel32, user32, advapi32, dwmapi) so that DrataFen Tools run under Mono
  * here. It is not Windows: it holds only the functions that src/ imports, answering plainly from
- * its own state. Devices are files or ptys in $DRATAFEN_DEVICES; there is no display adapter and
- * no window; the clock is never touched; the only account that signs in is $DRATAFEN_ACCOUNT
- * (user:password).
+ * its own state. Devices are files or ptys in $DRATAFEN_DEVICES; the display adapter is a virtio
+ * GPU kept in memory; there is no window; the clock is never touched; the only account that signs
+ * in is $DRATAFEN_ACCOUNT (user:password).
  */
 #include <dlfcn.h>
 #include <errno.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -19,7 +20,6 @@ typedef uint16_t WCHAR;
 typedef void *HANDLE;
 
 #define INVALID_HANDLE ((HANDLE)(intptr_t)-1)
-#define NOT_SUPPORTED 50
 
 static HANDLE fake(void) { static intptr_t next = 0x1000; return (HANDLE)(next += 4); }
 
@@ -115,25 +115,206 @@ BOOL SetSystemTime(const void *time) { return 1; }
 HANDLE GetCurrentProcess(void) { return INVALID_HANDLE; }
 BOOL CloseHandle(HANDLE handle) { return 1; }
 
-/* user32: displays. There is no display adapter, so these fail as Windows does without one. */
+/* user32: displays. A virtio GPU with four outputs, \\.\DISPLAY1 to 4, one source and target each,
+ * numbered from 0; the first $DRATAFEN_DISPLAYS (2 unless set) are connected. At the start only
+ * the first is active, at 1280x800. Scales are steps from the recommended 100 %. */
 
-BOOL EnumDisplayDevicesW(const WCHAR *device, uint32_t index, void *info, uint32_t flags) { return 0; }
-BOOL EnumDisplaySettingsW(const WCHAR *device, int index, void *mode) { return 0; }
-int ChangeDisplaySettingsExW(const WCHAR *device, void *mode, HANDLE window, uint32_t flags, void *parameter) {
-    return -1;      /* DISP_CHANGE_FAILED */
+#define OUTPUTS 4
+#define ADAPTER 0x5A7E
+#define MAX_SCALE 7     /* 300 % */
+#define INVALID_PARAMETER 87
+
+static struct output { int active, x, y, width, height, scale; } outputs[OUTPUTS] = { { 1, 0, 0, 1280, 800, 0 } };
+static pthread_mutex_t displays = PTHREAD_MUTEX_INITIALIZER;
+
+static int connected(int n) {
+    const char *count = getenv("DRATAFEN_DISPLAYS");
+    return n >= 0 && n < (count && *count ? atoi(count) : 2) && n < OUTPUTS;
 }
-int SetDisplayConfig(uint32_t paths, void *path_array, uint32_t modes, void *mode_array, uint32_t flags) {
-    return NOT_SUPPORTED;
+
+/* The output \\.\DISPLAYn names, or -1. */
+static int output_named(const WCHAR *name) {
+    char utf8[64];
+    narrow(name, utf8, sizeof utf8);
+    if (strncmp(utf8, "\\\\.\\DISPLAY", 11) != 0 || utf8[11] < '1' || utf8[11] > '0' + OUTPUTS || utf8[12]) return -1;
+    return utf8[11] - '1';
 }
-int GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) {
+
+/* The description of the GPU driver that runs: the last display package pnputil.exe added. */
+static void gpu_driver(char *description, size_t size) {
+    char path[4200];
+    device("gpu-driver", path, sizeof path);
+    FILE *file = fopen(path, "r");
+    if (!file || !fgets(description, (int)size, file)) snprintf(description, size, "Red Hat VirtIO GPU DOD controller");
+    if (file) fclose(file);
+    description[strcspn(description, "\r\n")] = 0;
+}
+
+/* DISPLAY_DEVICEW: cb, DeviceName[32], DeviceString[128], StateFlags, DeviceID[128], DeviceKey[128]. */
+BOOL EnumDisplayDevicesW(const WCHAR *device, uint32_t index, uint8_t *info, uint32_t flags) {
+    if (device || index >= OUTPUTS) return 0;
+    char name[32], description[128];
+    snprintf(name, sizeof name, "\\\\.\\DISPLAY%u", index + 1);
+    gpu_driver(description, sizeof description);
+    memset(info + 4, 0, 836);
+    widen(name, (WCHAR *)(info + 4), 32);
+    widen(description, (WCHAR *)(info + 68), 128);
+    pthread_mutex_lock(&displays);
+    *(int32_t *)(info + 324) = (outputs[index].active ? 1 : 0) | (index == 0 ? 4 : 0);    /* ACTIVE, PRIMARY */
+    pthread_mutex_unlock(&displays);
+    widen("PCI\\VEN_1AF4&DEV_1050&SUBSYS_11001AF4&REV_01", (WCHAR *)(info + 328), 128);
+    return 1;
+}
+
+/* DEVMODEW: the position at 76 and 80, the width and height at 172 and 176. */
+BOOL EnumDisplaySettingsW(const WCHAR *device, int index, uint8_t *mode) {
+    int n = output_named(device);
+    pthread_mutex_lock(&displays);
+    BOOL found = index == -1 && n >= 0 && outputs[n].active;     /* ENUM_CURRENT_SETTINGS */
+    if (found) {
+        *(int32_t *)(mode + 72) = 0x20 | 0x40000 | 0x80000 | 0x100000;
+        *(int32_t *)(mode + 76) = outputs[n].x;
+        *(int32_t *)(mode + 80) = outputs[n].y;
+        *(int32_t *)(mode + 168) = 32;
+        *(int32_t *)(mode + 172) = outputs[n].width;
+        *(int32_t *)(mode + 176) = outputs[n].height;
+    }
+    pthread_mutex_unlock(&displays);
+    return found;
+}
+
+/* Sets an active output's size; a null mode (CDS_RESET) succeeds and changes nothing. */
+int ChangeDisplaySettingsExW(const WCHAR *device, uint8_t *mode, HANDLE window, uint32_t flags, void *parameter) {
+    int n = output_named(device), result = -5;      /* DISP_CHANGE_BADPARAM */
+    pthread_mutex_lock(&displays);
+    if (n >= 0 && outputs[n].active) {
+        result = 0;
+        if (mode && *(int32_t *)(mode + 172) > 0 && *(int32_t *)(mode + 176) > 0) {
+            outputs[n].width = *(int32_t *)(mode + 172);
+            outputs[n].height = *(int32_t *)(mode + 176);
+        }
+    }
+    pthread_mutex_unlock(&displays);
+    return result;
+}
+
+/* DISPLAYCONFIG_PATH_INFO (72 bytes) and DISPLAYCONFIG_MODE_INFO (64): QDC_ALL_PATHS (1) gives a path
+ * for each connected output, QDC_ONLY_ACTIVE_PATHS (2) the active ones; a source mode each. */
+static void count_paths(uint32_t flags, uint32_t *paths, uint32_t *modes) {
     *paths = *modes = 0;
-    return NOT_SUPPORTED;
+    for (int n = 0; n < OUTPUTS; n++) {
+        if (outputs[n].active) (*paths)++, (*modes)++;
+        else if (flags & 1 && connected(n)) (*paths)++;
+    }
 }
-int QueryDisplayConfig(uint32_t flags, uint32_t *paths, void *path_array, uint32_t *modes, void *mode_array, void *topology) {
-    return NOT_SUPPORTED;
+
+int GetDisplayConfigBufferSizes(uint32_t flags, uint32_t *paths, uint32_t *modes) {
+    if (!(flags & 3)) return INVALID_PARAMETER;
+    pthread_mutex_lock(&displays);
+    count_paths(flags, paths, modes);
+    pthread_mutex_unlock(&displays);
+    return 0;
 }
-int DisplayConfigGetDeviceInfo(void *info) { return NOT_SUPPORTED; }
-int DisplayConfigSetDeviceInfo(void *info) { return NOT_SUPPORTED; }
+
+int QueryDisplayConfig(uint32_t flags, uint32_t *paths, uint8_t *path_array, uint32_t *modes, uint8_t *mode_array, void *topology) {
+    uint32_t path_count, mode_count, path = 0, mode = 0;
+    if (!(flags & 3)) return INVALID_PARAMETER;
+    pthread_mutex_lock(&displays);
+    count_paths(flags, &path_count, &mode_count);
+    int result = path_count > *paths || mode_count > *modes ? 122 : 0;     /* ERROR_INSUFFICIENT_BUFFER */
+    for (int n = 0; n < OUTPUTS && !result; n++) {
+        struct output *o = &outputs[n];
+        if (!o->active && !(flags & 1 && connected(n))) continue;
+        int32_t *p = (int32_t *)(path_array + 72 * path++);
+        memset(p, 0, 72);
+        p[0] = p[5] = ADAPTER;
+        p[2] = p[7] = n;
+        p[3] = o->active ? (int32_t)mode : -1;
+        p[8] = -1;
+        p[15] = connected(n);
+        p[4] = p[16] = p[17] = o->active;     /* in use, active */
+        if (!o->active) continue;
+        int32_t *m = (int32_t *)(mode_array + 64 * mode++);
+        memset(m, 0, 64);
+        m[0] = 1;       /* DISPLAYCONFIG_MODE_INFO_TYPE_SOURCE */
+        m[1] = n;
+        m[2] = ADAPTER;
+        m[4] = o->width, m[5] = o->height, m[6] = 4, m[7] = o->x, m[8] = o->y;
+    }
+    if (!result) *paths = path_count, *modes = mode_count;
+    pthread_mutex_unlock(&displays);
+    return result;
+}
+
+/* With supplied paths (SDC_USE_SUPPLIED_DISPLAY_CONFIG) the active ones become the active outputs,
+ * at their source modes; a mode index of -1 gets 1280x800 right of the others. With no paths and
+ * a topology, only the first output stays active. SDC_APPLY makes it so. */
+int SetDisplayConfig(uint32_t paths, uint8_t *path_array, uint32_t modes, uint8_t *mode_array, uint32_t flags) {
+    struct output next[OUTPUTS];
+    int result = 0, active = 0, right = 0;
+    pthread_mutex_lock(&displays);
+    memcpy(next, outputs, sizeof next);
+    for (int n = 0; n < OUTPUTS; n++) next[n].active = 0;
+    if (flags & 0x20 && paths && path_array) {
+        for (uint32_t i = 0; i < paths && !result; i++) {
+            int32_t *p = (int32_t *)(path_array + 72 * i);
+            int n = p[7];
+            if (p[2] != n || !connected(n) || p[0] != ADAPTER) result = INVALID_PARAMETER;
+            else if (!(p[17] & 1)) continue;
+            else if (p[3] == -1) next[n].active = 2;
+            else if ((uint32_t)p[3] >= modes || ((int32_t *)(mode_array + 64 * p[3]))[0] != 1) result = INVALID_PARAMETER;
+            else {
+                int32_t *m = (int32_t *)(mode_array + 64 * p[3]);
+                struct output chosen = { 1, m[7], m[8], m[4], m[5], next[n].scale };
+                next[n] = chosen;
+                if (chosen.x + chosen.width > right) right = chosen.x + chosen.width;
+            }
+        }
+        for (int n = 0; n < OUTPUTS; n++) {
+            if (next[n].active == 2) {
+                struct output chosen = { 1, right, 0, 1280, 800, next[n].scale };
+                next[n] = chosen;
+                right += 1280;
+            }
+            active += next[n].active;
+        }
+    } else if (!paths && !path_array && flags & 0xF) {
+        next[0].active = active = 1;
+        next[0].x = next[0].y = 0;
+    }
+    if (!result && !active) result = INVALID_PARAMETER;
+    if (!result && flags & 0x80) memcpy(outputs, next, sizeof next);
+    pthread_mutex_unlock(&displays);
+    return result;
+}
+
+/* DISPLAYCONFIG_DEVICE_INFO_HEADER: type, size, adapter, id; type 1 then the source's GDI name, -3
+ * the minimum, current and maximum scale steps, -4 the step to set. */
+int DisplayConfigGetDeviceInfo(int32_t *info) {
+    if (info[2] != ADAPTER || info[4] < 0 || info[4] >= OUTPUTS) return INVALID_PARAMETER;
+    if (info[0] == 1) {
+        char name[32];
+        snprintf(name, sizeof name, "\\\\.\\DISPLAY%d", info[4] + 1);
+        widen(name, (WCHAR *)(info + 5), 32);
+        return 0;
+    }
+    if (info[0] != -3) return INVALID_PARAMETER;
+    pthread_mutex_lock(&displays);
+    info[5] = 0;
+    info[6] = outputs[info[4]].scale;
+    info[7] = MAX_SCALE;
+    pthread_mutex_unlock(&displays);
+    return 0;
+}
+
+int DisplayConfigSetDeviceInfo(int32_t *info) {
+    if (info[0] != -4 || info[2] != ADAPTER || info[4] < 0 || info[4] >= OUTPUTS || info[5] < 0 || info[5] > MAX_SCALE)
+        return INVALID_PARAMETER;
+    pthread_mutex_lock(&displays);
+    outputs[info[4]].scale = info[5];
+    pthread_mutex_unlock(&displays);
+    return 0;
+}
 
 /* user32: clipboard, windows and input. There are no windows of Windows' own here. */
 
