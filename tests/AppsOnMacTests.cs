@@ -1,6 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace DrataFen {
@@ -24,10 +26,30 @@ namespace DrataFen {
 
             Pty events = new Pty(Path.Combine(guest.Devices, "com.melsavel.dratafen.apps-on-mac.events"));
             Pty commands = new Pty(Path.Combine(guest.Devices, "com.melsavel.dratafen.apps-on-mac.commands"));
-            // The stand-in has no windows; the first batch still says the focus.
+            // No window has the focus yet; the first batch says so.
             Assert.Equal("focus 0", events.Expect(line => line.StartsWith("focus ")));
             guest.Port.Send("apps-on-mac-ports");
             guest.Port.Expect(line => line == "apps-on-mac-ports open");
+
+            Form notes = guest.OnUI(() => {
+                Form form = new Form { Text = "Notes ✓", StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(50, 60, 200, 200) };
+                form.Show();
+                return form;
+            });
+            string[] shown = events.Expect(line => line.StartsWith("window ") && line.EndsWith(" " + Guest.B64("Notes ✓"))).Split(' ');
+            string handle = shown[1];
+            Assert.Equal("50 60", shown[2] + " " + shown[3]);
+            commands.Send("activate " + handle);
+            events.Expect(line => line == "focus " + handle);
+            commands.Send("move " + handle + " 300 310 320 330");
+            events.Expect(line => line == "window " + handle + " 300 310 320 330 " + Guest.B64("Notes ✓"));
+            commands.Send("minimize " + handle);
+            events.Expect(line => line == "window-closed " + handle);
+            commands.Send("activate " + handle);
+            events.Expect(line => line.StartsWith("window " + handle + " "));
+            commands.Send("close " + handle);
+            events.Expect(line => line == "window-closed " + handle);
+            Until(() => notes.IsDisposed, "closed");
 
             string undo = Path.Combine(guest.Home, ".local/share/DrataFen Tools/apps-on-mac-undo.txt");
             commands.Send("enter");

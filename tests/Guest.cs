@@ -187,9 +187,9 @@ namespace DrataFen {
             throw new Xunit.Sdk.XunitException("not recorded: " + text + "; recorded: " + log);
         }
 
-        // The guest's clipboard, as another Windows program holds it: one thread of this process
-        // with a message loop, so that it can answer the tray.
-        public T Clipboard<T>(Func<T> work) {
+        // Another Windows program, which holds the clipboard and shows windows: one thread of this
+        // process with a message loop, so that it can answer the tray.
+        public T OnUI<T>(Func<T> work) {
             lock (this) {
                 if (clipboard == null) {
                     ManualResetEvent ready = new ManualResetEvent(false);

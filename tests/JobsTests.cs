@@ -28,8 +28,8 @@ namespace DrataFen {
             Idle(guest);
             guest.Port.Send("text " + Guest.B64("from the Mac ✓"));
             Assert.DoesNotContain("text ", Idle(guest));
-            Assert.Equal("from the Mac ✓", guest.Clipboard(() => System.Windows.Forms.Clipboard.GetText()));
-            guest.Clipboard(() => { System.Windows.Forms.Clipboard.SetText("copied in Windows"); return 0; });
+            Assert.Equal("from the Mac ✓", guest.OnUI(() => System.Windows.Forms.Clipboard.GetText()));
+            guest.OnUI(() => { System.Windows.Forms.Clipboard.SetText("copied in Windows"); return 0; });
             Assert.Equal("copied in Windows", Guest.Text(guest.Poll("text ").Substring(5)));
         }
 

@@ -29,8 +29,11 @@ namespace DrataFen {
             guest.Port.Send("input " + Guest.B64("{\"action\":\"click\",\"x\":10,\"y\":20}"));
             Assert.Equal("input ok", guest.Port.Expect(line => line.StartsWith("input ") || line.StartsWith("pointer ")));
             Assert.Equal(new Point(321, 123), Cursor.Position);
+            // An absolute move counts 0 to 65535 across the 1280x1024 screen.
+            guest.Recorded("SendInput mouse 0xc001 512 1281 0\nSendInput mouse 0x2 0 0 0\nSendInput mouse 0x4 0 0 0\n");
             guest.Port.Send("input " + Guest.B64("{\"action\":\"key\",\"key\":\"ControlKey+C\"}"));
             Assert.Equal("input ok", guest.Port.Expect(line => line.StartsWith("input ")));
+            guest.Recorded("SendInput key 0x0 17 0\nSendInput key 0x0 67 0\nSendInput key 0x2 67 0\nSendInput key 0x2 17 0\n");
         }
 
         [Fact]

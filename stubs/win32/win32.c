@@ -2,8 +2,8 @@
  * Stand-in for Windows (kernel32, user32, advapi32, dwmapi) so that DrataFen Tools run under Mono
  * here. It is not Windows: it holds only the functions that src/ imports, answering plainly from
  * its own state. Devices are files or ptys in $DRATAFEN_DEVICES; the display adapter is a virtio
- * GPU kept in memory; there is no window; the clock is never touched; the only account that signs
- * in is $DRATAFEN_ACCOUNT (user:password).
+ * GPU kept in memory; windows are the X display's; input is recorded; the clock is never touched;
+ * the only account that signs in is $DRATAFEN_ACCOUNT (user:password).
  */
 #include <dlfcn.h>
 #include <errno.h>
@@ -14,6 +14,9 @@
 #include <string.h>
 #include <unistd.h>
 #include <sys/syscall.h>
+#include <X11/Xatom.h>
+#include <X11/Xlib.h>
+#include <X11/Xutil.h>
 
 typedef int BOOL;
 typedef uint16_t WCHAR;
@@ -35,9 +38,17 @@ static void narrow(const WCHAR *from, char *to, size_t size) {
     to[n] = 0;
 }
 
+/* UTF-8 to UTF-16 for Mono, cut to size. */
 static void widen(const char *from, WCHAR *to, size_t size) {
     size_t n = 0;
-    for (; *from && n + 1 < size; from++) to[n++] = (unsigned char)*from;
+    const unsigned char *c = (const unsigned char *)from;
+    while (*c && n + 2 < size) {
+        unsigned code = *c++, more = code >= 0xF0 ? 3 : code >= 0xE0 ? 2 : code >= 0xC0 ? 1 : 0;
+        if (more) code &= 0x3F >> more;
+        for (; more && (*c & 0xC0) == 0x80; more--) code = code << 6 | (*c++ & 63);
+        if (code >= 0x10000) code -= 0x10000, to[n++] = 0xD800 | code >> 10, code = 0xDC00 | (code & 0x3FF);
+        to[n++] = code;
+    }
     to[n] = 0;
 }
 
@@ -316,26 +327,145 @@ int DisplayConfigSetDeviceInfo(int32_t *info) {
     return 0;
 }
 
-/* user32: clipboard, windows and input. There are no windows of Windows' own here. */
+/* user32: clipboard, windows and input. Windows are the X display's top-level windows (the root's
+ * children), each X id its handle, on a connection of the library's own from $DISPLAY. */
 
 static uint32_t clipboard;
 /* The clipboard itself is Mono's; its sequence number moves on every call. */
 uint32_t GetClipboardSequenceNumber(void) { return __sync_add_and_fetch(&clipboard, 1); }
 
-HANDLE FindWindowW(const WCHAR *class_name, const WCHAR *window_name) { errno = 2; return NULL; }
+static Display *server;
+static pthread_mutex_t windows = PTHREAD_MUTEX_INITIALIZER;
+static int (*other_handler)(Display *, XErrorEvent *);
+static int x_failed;
+
+/* An X error on this connection fails the call; another connection's goes to its own handler. */
+static int x_error(Display *display, XErrorEvent *error) {
+    if (display == server) { x_failed = 1; return 0; }
+    return other_handler ? other_handler(display, error) : 0;
+}
+
+/* Takes the connection, opened at its first use; NULL, and not taken, without a display. */
+static Display *x_lock(void) {
+    pthread_mutex_lock(&windows);
+    if (!server && (server = XOpenDisplay(NULL))) other_handler = XSetErrorHandler(x_error);
+    x_failed = 0;
+    if (!server) pthread_mutex_unlock(&windows);
+    return server;
+}
+
+/* Gives the connection back once the server has answered; an error on the way fails the call. */
+static intptr_t x_unlock(intptr_t result) {
+    XSync(server, False);
+    if (x_failed) result = 0, errno = 1400;     /* ERROR_INVALID_WINDOW_HANDLE */
+    pthread_mutex_unlock(&windows);
+    return result;
+}
+
+/* The root's children, bottom first; XFree frees them. */
+static Window *top_levels(unsigned *count) {
+    Window root, parent, *children = NULL;
+    if (!XQueryTree(server, DefaultRootWindow(server), &root, &parent, &children, count)) *count = 0;
+    return children;
+}
+
+/* Takes the connection when the handle names a top-level window. */
+static Window x_window(HANDLE handle) {
+    unsigned count, found = 0;
+    if (!handle || !x_lock()) { errno = 1400; return 0; }
+    Window *children = top_levels(&count);
+    for (unsigned i = 0; i < count && !found; i++) found = children[i] == (Window)handle;
+    if (children) XFree(children);
+    if (!found) { errno = 1400; pthread_mutex_unlock(&windows); }
+    return found ? (Window)handle : 0;
+}
+
+static Atom atom(const char *name) { return XInternAtom(server, name, False); }
+
+static void window_name(Window window, char *name, size_t size) {
+    XTextProperty property = { 0 };
+    char **list = NULL;
+    int count = 0;
+    name[0] = 0;
+    if (!XGetTextProperty(server, window, &property, atom("_NET_WM_NAME")) || !property.value) XGetWMName(server, window, &property);
+    if (property.value && Xutf8TextPropertyToTextList(server, &property, &list, &count) >= Success && count > 0)
+        snprintf(name, size, "%s", list[0]);
+    if (list) XFreeStringList(list);
+    if (property.value) XFree(property.value);
+}
+
+/* WM_STATE, which the stand-in keeps as a window manager would: 3 is IconicState. */
+static long wm_state(Window window) {
+    Atom type;
+    int format;
+    unsigned long count, left;
+    unsigned char *data = NULL;
+    long state = 0;
+    if (XGetWindowProperty(server, window, atom("WM_STATE"), 0, 1, False, atom("WM_STATE"), &type, &format, &count, &left,
+        &data) == Success && data && count) state = *(long *)data;
+    if (data) XFree(data);
+    return state;
+}
+
+static void set_wm_state(Window window, long state) {
+    long value[2] = { state, None };
+    XChangeProperty(server, window, atom("WM_STATE"), atom("WM_STATE"), 32, PropModeReplace, (unsigned char *)value, 2);
+}
+
+/* By name, or by class (WM_CLASS) as for "Shell_TrayWnd". */
+HANDLE FindWindowW(const WCHAR *class_name, const WCHAR *window_name_wanted) {
+    char wanted_class[256], wanted_name[1024], name[1024];
+    unsigned count = 0;
+    Window found = 0;
+    narrow(class_name, wanted_class, sizeof wanted_class);
+    narrow(window_name_wanted, wanted_name, sizeof wanted_name);
+    if (!x_lock()) { errno = 2; return NULL; }
+    Window *children = top_levels(&count);
+    for (unsigned i = count; i > 0 && !found; i--) {
+        XClassHint hint = { 0 };
+        int named = XGetClassHint(server, children[i - 1], &hint);
+        window_name(children[i - 1], name, sizeof name);
+        if ((!class_name || (named && strcmp(hint.res_class, wanted_class) == 0))
+            && (!window_name_wanted || strcmp(name, wanted_name) == 0)) found = children[i - 1];
+        if (named) XFree(hint.res_name), XFree(hint.res_class);
+    }
+    if (children) XFree(children);
+    x_unlock(1);
+    if (!found) errno = 2;
+    return (HANDLE)found;
+}
+
 HANDLE FindWindow(const WCHAR *class_name, const WCHAR *window_name) { return FindWindowW(class_name, window_name); }
 intptr_t SendMessageTimeout(HANDLE window, int message, intptr_t wparam, void *lparam,
     uint32_t flags, uint32_t timeout, intptr_t *result) {
     *result = 0;
-    errno = 1400;   /* ERROR_INVALID_WINDOW_HANDLE */
+    errno = 1400;
     return 0;
 }
 uint32_t GetWindowThreadProcessId(HANDLE window, uint32_t *process) { *process = 0; return 0; }
 BOOL ChangeWindowMessageFilterEx(HANDLE window, uint32_t message, uint32_t action, void *status) { return 1; }
 void mouse_event(uint32_t flags, int dx, int dy, uint32_t data, uintptr_t extra) { }
 
-/* Takes the events and says how many. */
-uint32_t SendInput(uint32_t count, const void *inputs, int size) { return count; }
+/* Records each event in $DRATAFEN_DEVICES/commands.log and says how many it took. INPUT is the
+ * type, then MOUSEINPUT (dx, dy, mouseData, dwFlags) or KEYBDINPUT (wVk, wScan, dwFlags) at 8. */
+uint32_t SendInput(uint32_t count, const uint8_t *inputs, int size) {
+    char path[4200];
+    device("commands.log", path, sizeof path);
+    FILE *log = fopen(path, "a");
+    if (!log) return 0;
+    for (uint32_t i = 0; i < count; i++) {
+        const uint8_t *input = inputs + (size_t)i * size;
+        const int32_t *mouse = (const int32_t *)(input + 8);
+        const uint16_t *key = (const uint16_t *)(input + 8);
+        if (*(const int32_t *)input == 0)
+            fprintf(log, "SendInput mouse 0x%x %d %d %d\n", (unsigned)mouse[3], mouse[0], mouse[1], mouse[2]);
+        else
+            fprintf(log, "SendInput key 0x%x %u %u\n", *(const uint32_t *)(input + 12), key[0], key[1]);
+        fflush(log);    /* a line a write, beside the other programs' */
+    }
+    fclose(log);
+    return count;
+}
 
 /* A cursor that shows, where Mono has no pointer of its own to ask. */
 BOOL GetCursorInfo(int32_t *info) {
@@ -343,18 +473,128 @@ BOOL GetCursorInfo(int32_t *info) {
     return 1;
 }
 
+/* Top first, as Windows lists them; the callback runs without the connection held. */
 typedef BOOL (*EnumWindowsProc)(HANDLE, intptr_t);
-BOOL EnumWindows(EnumWindowsProc callback, intptr_t parameter) { return 1; }
-BOOL IsWindowVisible(HANDLE window) { return 0; }
-BOOL IsIconic(HANDLE window) { return 0; }
-int GetWindowTextW(HANDLE window, WCHAR *text, int size) { if (size > 0) text[0] = 0; return 0; }
-BOOL GetWindowRect(HANDLE window, int32_t *rect) { memset(rect, 0, 16); return 1; }
-int32_t GetWindowLongW(HANDLE window, int index) { return 0; }
-HANDLE GetForegroundWindow(void) { return NULL; }
-BOOL SetForegroundWindow(HANDLE window) { return 1; }
-BOOL PostMessageW(HANDLE window, uint32_t message, intptr_t wparam, intptr_t lparam) { return 1; }
-BOOL MoveWindow(HANDLE window, int x, int y, int width, int height, BOOL repaint) { return 1; }
-BOOL ShowWindow(HANDLE window, int how) { return 0; }
+BOOL EnumWindows(EnumWindowsProc callback, intptr_t parameter) {
+    unsigned count = 0;
+    Window *children = NULL;
+    if (x_lock()) children = top_levels(&count), pthread_mutex_unlock(&windows);
+    for (unsigned i = count; i > 0; i--)
+        if (!callback((HANDLE)children[i - 1], parameter)) break;
+    if (children) XFree(children);
+    return 1;
+}
+
+BOOL IsWindowVisible(HANDLE handle) {
+    XWindowAttributes attributes;
+    Window window = x_window(handle);
+    return window && x_unlock(XGetWindowAttributes(server, window, &attributes) && attributes.map_state == IsViewable);
+}
+
+BOOL IsIconic(HANDLE handle) {
+    Window window = x_window(handle);
+    return window && x_unlock(wm_state(window) == IconicState);
+}
+
+int GetWindowTextW(HANDLE handle, WCHAR *text, int size) {
+    char name[4096];
+    if (size > 0) text[0] = 0;
+    Window window = x_window(handle);
+    if (!window || size <= 0) return window ? x_unlock(0) : 0;
+    window_name(window, name, sizeof name);
+    widen(name, text, (size_t)size);
+    int length = 0;
+    while (text[length]) length++;
+    return (int)x_unlock(length);
+}
+
+BOOL GetWindowRect(HANDLE handle, int32_t *rect) {
+    XWindowAttributes attributes;
+    Window window = x_window(handle);
+    if (!window) return 0;
+    BOOL found = XGetWindowAttributes(server, window, &attributes);
+    if (found) {
+        rect[0] = attributes.x, rect[1] = attributes.y;
+        rect[2] = attributes.x + attributes.width, rect[3] = attributes.y + attributes.height;
+    }
+    return x_unlock(found);
+}
+
+/* GWL_EXSTYLE (-20): an override-redirect window (a menu, a tooltip) is a WS_EX_TOOLWINDOW. */
+int32_t GetWindowLongW(HANDLE handle, int index) {
+    XWindowAttributes attributes;
+    Window window = x_window(handle);
+    if (!window) return 0;
+    int32_t value = index == -20 && XGetWindowAttributes(server, window, &attributes) && attributes.override_redirect ? 0x80 : 0;
+    return (int32_t)x_unlock(value);
+}
+
+/* The top-level window that holds the input focus. */
+HANDLE GetForegroundWindow(void) {
+    Window focus, top = 0, root, parent, *children;
+    unsigned count;
+    int revert;
+    if (!x_lock()) return NULL;
+    XGetInputFocus(server, &focus, &revert);
+    while (focus > PointerRoot && XQueryTree(server, focus, &root, &parent, &children, &count)) {
+        if (children) XFree(children);
+        if (parent == root) { top = focus; break; }
+        focus = parent;
+    }
+    return (HANDLE)x_unlock(top);
+}
+
+BOOL SetForegroundWindow(HANDLE handle) {
+    Window window = x_window(handle);
+    if (!window) return 0;
+    XRaiseWindow(server, window);
+    XSetInputFocus(server, window, RevertToPointerRoot, CurrentTime);
+    return x_unlock(1);
+}
+
+/* WM_CLOSE (0x10) asks the window to close as X asks, with WM_DELETE_WINDOW. */
+BOOL PostMessageW(HANDLE handle, uint32_t message, intptr_t wparam, intptr_t lparam) {
+    Window window = x_window(handle);
+    if (!window) return 0;
+    if (message == 0x10) {
+        XEvent close = { 0 };
+        close.xclient.type = ClientMessage;
+        close.xclient.window = window;
+        close.xclient.message_type = atom("WM_PROTOCOLS");
+        close.xclient.format = 32;
+        close.xclient.data.l[0] = atom("WM_DELETE_WINDOW");
+        close.xclient.data.l[1] = CurrentTime;
+        XSendEvent(server, window, False, NoEventMask, &close);
+    }
+    return x_unlock(1);
+}
+
+BOOL MoveWindow(HANDLE handle, int left, int top, int width, int height, BOOL repaint) {
+    Window window = x_window(handle);
+    if (!window) return 0;
+    XMoveResizeWindow(server, window, left, top, width > 0 ? width : 1, height > 0 ? height : 1);
+    return x_unlock(1);
+}
+
+/* SW_HIDE (0) unmaps; SW_MINIMIZE (6) and the other minimizing ones unmap and leave it iconic; the
+ * rest map it again. Says whether it was visible. */
+BOOL ShowWindow(HANDLE handle, int how) {
+    XWindowAttributes attributes;
+    Window window = x_window(handle);
+    if (!window) return 0;
+    BOOL was = XGetWindowAttributes(server, window, &attributes) && attributes.map_state != IsUnmapped;
+    if (how == 0) {
+        XUnmapWindow(server, window);
+    } else if (how == 2 || how == 6 || how == 7 || how == 11) {
+        set_wm_state(window, IconicState);
+        XUnmapWindow(server, window);
+    } else {
+        if (wm_state(window) == IconicState) set_wm_state(window, NormalState);
+        XMapWindow(server, window);
+    }
+    x_unlock(1);
+    return was;
+}
 
 /* The input desktop is always the user's own, "Default". */
 HANDLE OpenInputDesktop(uint32_t flags, BOOL inherit, uint32_t access) { return fake(); }
