@@ -211,11 +211,13 @@ int ChangeDisplaySettingsExW(const WCHAR *device, uint8_t *mode, HANDLE window, 
 
 /* DISPLAYCONFIG_PATH_INFO (72 bytes) and DISPLAYCONFIG_MODE_INFO (64): QDC_ALL_PATHS (1) gives a path
  * for each connected output, QDC_ONLY_ACTIVE_PATHS (2) the active ones; a source mode each. */
+static int listed(uint32_t flags, int n) { return outputs[n].active || (flags & 1 && connected(n)); }
+
 static void count_paths(uint32_t flags, uint32_t *paths, uint32_t *modes) {
     *paths = *modes = 0;
     for (int n = 0; n < OUTPUTS; n++) {
-        if (outputs[n].active) (*paths)++, (*modes)++;
-        else if (flags & 1 && connected(n)) (*paths)++;
+        *paths += listed(flags, n);
+        *modes += outputs[n].active;
     }
 }
 
@@ -235,7 +237,7 @@ int QueryDisplayConfig(uint32_t flags, uint32_t *paths, uint8_t *path_array, uin
     int result = path_count > *paths || mode_count > *modes ? 122 : 0;     /* ERROR_INSUFFICIENT_BUFFER */
     for (int n = 0; n < OUTPUTS && !result; n++) {
         struct output *o = &outputs[n];
-        if (!o->active && !(flags & 1 && connected(n))) continue;
+        if (!listed(flags, n)) continue;
         int32_t *p = (int32_t *)(path_array + 72 * path++);
         memset(p, 0, 72);
         p[0] = p[5] = ADAPTER;
