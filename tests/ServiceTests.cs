@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DrataFen {
@@ -19,6 +22,36 @@ namespace DrataFen {
                 Assert.Equal("shared-folders " + File.ReadAllText(state), guest.Port.Expect(line => line.StartsWith("shared-folders ")));
             } finally {
                 service.Kill();
+            }
+        }
+
+        [Fact]
+        public void WithWinFspThereTheServiceStartsTheSharedFoldersDrive() {
+            // WinFsp as its installer leaves it: its folder in the registry, and its DLL's file version.
+            string winFsp = Path.Combine(guest.Root, "WinFsp");
+            AssemblyBuilder dll = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("winfsp-x64"),
+                AssemblyBuilderAccess.Save, Directory.CreateDirectory(Path.Combine(winFsp, "bin")).FullName);
+            dll.SetCustomAttribute(new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { "2.2.26286" }));
+            dll.DefineDynamicModule("winfsp-x64.dll");
+            dll.DefineVersionInfoResource();
+            dll.Save("winfsp-x64.dll");
+            RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using (RegistryKey key = machine.CreateSubKey(@"SOFTWARE\WinFsp"))
+                key.SetValue("InstallDir", winFsp);
+            // The drive's service, registered and not running.
+            Process.Start(new ProcessStartInfo("sc.exe", "create VirtioFsSvc start= auto") { UseShellExecute = false }).WaitForExit();
+            string state = Path.Combine(guest.Tools, "shared-folders.txt");
+            File.Delete(state);
+            Process service = guest.Start("/usr/lib/mono/4.5/mono-service.exe",
+                "-l:\"" + Path.Combine(guest.Root, "drive.lock") + "\" \"" + Path.Combine(guest.Tools, "DrataFenTools.exe") + "\" --service");
+            try {
+                for (int i = 0; i < 300 && !File.Exists(state); i++) System.Threading.Thread.Sleep(100);
+                Assert.Equal("ready 2.2.26286", File.ReadAllText(state));
+                guest.Recorded("sc.exe start VirtioFsSvc");
+            } finally {
+                service.Kill();
+                machine.DeleteSubKeyTree(@"SOFTWARE\WinFsp");
+                File.Delete(state);
             }
         }
 
