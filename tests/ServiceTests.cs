@@ -9,15 +9,24 @@ using Xunit;
 namespace DrataFen {
     public class ServiceTests {
         private readonly Guest guest = Guest.Shared;
+        private readonly string state = Path.Combine(Guest.Shared.Tools, "shared-folders.txt");
+
+        private Process StartService(string lockFile) {
+            return guest.Start("/usr/lib/mono/4.5/mono-service.exe",
+                "-l:\"" + Path.Combine(guest.Root, lockFile) + "\" \"" + Path.Combine(guest.Tools, "DrataFenTools.exe") + "\" --service");
+        }
+
+        // The first shared folders' state that the service writes.
+        private string FirstState() {
+            for (int i = 0; i < 300 && !File.Exists(state); i++) System.Threading.Thread.Sleep(100);
+            return File.ReadAllText(state);
+        }
 
         [Fact]
         public void TheServiceSaysTheSharedFoldersStateThatTheTrayReports() {
-            Process service = guest.Start("/usr/lib/mono/4.5/mono-service.exe",
-                "-l:\"" + Path.Combine(guest.Root, "service.lock") + "\" \"" + Path.Combine(guest.Tools, "DrataFenTools.exe") + "\" --service");
+            Process service = StartService("service.lock");
             try {
-                string state = Path.Combine(guest.Tools, "shared-folders.txt");
-                for (int i = 0; i < 300 && !File.Exists(state); i++) System.Threading.Thread.Sleep(100);
-                Assert.StartsWith("waiting none ", File.ReadAllText(state));
+                Assert.StartsWith("waiting none ", FirstState());
                 guest.Port.Send("hello");
                 Assert.Equal("shared-folders " + File.ReadAllText(state), guest.Port.Expect(line => line.StartsWith("shared-folders ")));
             } finally {
@@ -40,13 +49,10 @@ namespace DrataFen {
                 key.SetValue("InstallDir", winFsp);
             // The drive's service, registered and not running.
             Process.Start(new ProcessStartInfo("sc.exe", "create VirtioFsSvc start= auto") { UseShellExecute = false }).WaitForExit();
-            string state = Path.Combine(guest.Tools, "shared-folders.txt");
             File.Delete(state);
-            Process service = guest.Start("/usr/lib/mono/4.5/mono-service.exe",
-                "-l:\"" + Path.Combine(guest.Root, "drive.lock") + "\" \"" + Path.Combine(guest.Tools, "DrataFenTools.exe") + "\" --service");
+            Process service = StartService("drive.lock");
             try {
-                for (int i = 0; i < 300 && !File.Exists(state); i++) System.Threading.Thread.Sleep(100);
-                Assert.Equal("ready 2.2.26286", File.ReadAllText(state));
+                Assert.Equal("ready 2.2.26286", FirstState());
                 guest.Recorded("sc.exe start VirtioFsSvc");
             } finally {
                 service.Kill();
