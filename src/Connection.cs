@@ -117,12 +117,15 @@ namespace DrataFen {
                 } finally {
                     // Teardown order: first stop and flush what belongs to this connection, then
                     // bump the generation so late pool work is dropped, then empty both queues,
-                    // and only then close the stream.
+                    // and only then close the stream. Pool work holds agentResults' lock from its
+                    // generation check to its enqueue, so none of it lands after the emptying.
                     executions.Reset();
                     transfers.EndGet();
-                    Interlocked.Increment(ref connectionGeneration);
                     string stale;
-                    while (agentResults.TryDequeue(out stale)) {
+                    lock (agentResults) {
+                        Interlocked.Increment(ref connectionGeneration);
+                        while (agentResults.TryDequeue(out stale)) {
+                        }
                     }
                     while (serviceRequests.TryDequeue(out stale)) {
                     }
@@ -149,8 +152,9 @@ namespace DrataFen {
                 string value = CodingAgentSetup.StatusLine();
                 // At most 8 results wait in the queue, so repeated agent-status requests can't
                 // pile up.
-                if (generation == Interlocked.Read(ref connectionGeneration) && agentResults.Count < 8)
-                    agentResults.Enqueue(value);
+                lock (agentResults)
+                    if (generation == Interlocked.Read(ref connectionGeneration) && agentResults.Count < 8)
+                        agentResults.Enqueue(value);
             });
         }
 
@@ -263,8 +267,9 @@ namespace DrataFen {
                     long generation = Interlocked.Read(ref connectionGeneration);
                     ThreadPool.QueueUserWorkItem(delegate {
                         string value = DisplayRepair.Run();
-                        if (generation == Interlocked.Read(ref connectionGeneration))
-                            agentResults.Enqueue("repair-display-result " + value);
+                        lock (agentResults)
+                            if (generation == Interlocked.Read(ref connectionGeneration))
+                                agentResults.Enqueue("repair-display-result " + value);
                     });
                 } else if (line.StartsWith("exec ")) {
                     executions.Submit(line.Substring(5), false);
@@ -282,12 +287,14 @@ namespace DrataFen {
                         ThreadPool.QueueUserWorkItem(delegate {
                             CodingAgentSetup.Result result = CodingAgentSetup.Run(agent, remove);
                             string status = CodingAgentSetup.StatusLine();
-                            if (generation != Interlocked.Read(ref connectionGeneration)) return;
-                            // Keeps one slot free for the result line just after it, so with the
-                            // cap of 8 the result is not the entry that gets dropped.
-                            if (agentResults.Count < 7) agentResults.Enqueue(status);
-                            agentResults.Enqueue("agent-register-result " + request + " "
-                                + Convert.ToBase64String(utf8.GetBytes(MCPWire.JSON().Serialize(result))));
+                            lock (agentResults) {
+                                if (generation != Interlocked.Read(ref connectionGeneration)) return;
+                                // Keeps one slot free for the result line just after it, so with the
+                                // cap of 8 the result is not the entry that gets dropped.
+                                if (agentResults.Count < 7) agentResults.Enqueue(status);
+                                agentResults.Enqueue("agent-register-result " + request + " "
+                                    + Convert.ToBase64String(utf8.GetBytes(MCPWire.JSON().Serialize(result))));
+                            }
                         });
                     }
                 } else if (line == "agent-status") {
@@ -302,20 +309,22 @@ namespace DrataFen {
                     long generation = Interlocked.Read(ref connectionGeneration);
                     ThreadPool.QueueUserWorkItem(delegate {
                         string value = AccountCheck.Run(payload);
-                        if (value != null && generation
-                            == Interlocked.Read(ref connectionGeneration)) {
-                            agentResults.Enqueue(value);
-                        }
+                        lock (agentResults)
+                            if (value != null && generation
+                                == Interlocked.Read(ref connectionGeneration)) {
+                                agentResults.Enqueue(value);
+                            }
                     });
                 } else if (line.StartsWith("auto-sign-in ")) {
                     string payload = line.Substring(13);
                     long generation = Interlocked.Read(ref connectionGeneration);
                     ThreadPool.QueueUserWorkItem(delegate {
                         string value = AutoSignIn.Run(payload);
-                        if (value != null && generation
-                            == Interlocked.Read(ref connectionGeneration)) {
-                            agentResults.Enqueue(value);
-                        }
+                        lock (agentResults)
+                            if (value != null && generation
+                                == Interlocked.Read(ref connectionGeneration)) {
+                                agentResults.Enqueue(value);
+                            }
                     });
                 } else if (line == "hello") {
                     // A new hello starts the conversation over, as on a new connection.

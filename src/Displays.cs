@@ -275,7 +275,7 @@ namespace DrataFen {
 		// when they are, shows them again as wanted.
 		public static void UseOneDisplay() {
 			// The lock is released before the enumeration below and taken again to switch. So
-			// wanted may change in between; OneDisplay runs only under the second lock.
+			// wanted may change in between, and is looked at again under the second lock.
 			lock (sizing) {
 				if (wanted != null) {
 					// Several displays. Windows may have set their
@@ -297,7 +297,7 @@ namespace DrataFen {
 			lock (sizing) {
 				// After switching, the last size is applied again. The switch can leave the
 				// remaining display at another mode.
-				if (OneDisplay() && lastWidth > 0) {
+				if (wanted == null && OneDisplay() && lastWidth > 0) {
 					Log.Write("display: after one display, " +
 						SizeAndScale(lastWidth, lastHeight, lastScale));
 				}
@@ -548,10 +548,10 @@ namespace DrataFen {
 			int count;
 			string gpu = GpuDevice(out count);
 			if (gpu != null) {
-				// Flag 256 is CDS_RESET with a null mode. It makes the device's stored registry
-				// mode apply before the paths are queried and moved.
+				// Flag 0x40000000 is CDS_RESET with a null mode. It makes the device's stored
+				// registry mode apply before the paths are queried and moved.
 				ChangeDisplaySettingsExW(gpu, IntPtr.Zero,
-					IntPtr.Zero, 256u, IntPtr.Zero);
+					IntPtr.Zero, 0x40000000u, IntPtr.Zero);
 			}
 			HashSet<string> gpuDevices = GpuDevices();
 			int result = WithConfiguration(false, delegate(IntPtr paths2,
@@ -696,7 +696,7 @@ namespace DrataFen {
 			// straight into the source mode through SetDisplayConfig.
 			if (result == -2) {
 				ChangeDisplaySettingsExW(gpu, IntPtr.Zero,
-					IntPtr.Zero, 256u, IntPtr.Zero);
+					IntPtr.Zero, 0x40000000u, IntPtr.Zero);
 				return SetSourceSize(gpu, width, height);
 			}
 			if (result != 0) {

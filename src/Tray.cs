@@ -12,8 +12,8 @@ namespace DrataFen
 {
     /// <summary>
     /// Asks the drag companion what is being dragged toward the Mac and
-    /// offers it as a transfer. A reply is only believed from a window of a
-    /// process running from this same executable.
+    /// offers it as a transfer. A reply is only believed when it carries the
+    /// token sent to a window of a process running from this same executable.
     /// </summary>
     internal sealed class DragOut
     {
@@ -23,6 +23,7 @@ namespace DrataFen
         private readonly System.Threading.ManualResetEvent answered = new System.Threading.ManualResetEvent(false);
         private ReplyWindow replies;
         private volatile string[] dragged;
+        private volatile string token;
 
         public DragOut(TrayContext tray, Transfers transfers)
         {
@@ -47,6 +48,9 @@ namespace DrataFen
             // files, can't be taken as this check's answer.
             answered.Reset();
             dragged = null;
+            // Any process may name the companion's window as a message's sender, so a reply is
+            // told apart by this token, which only the companion asked gets to see.
+            token = Guid.NewGuid().ToString("N");
             // The reply window is made on the UI thread because a window's messages are delivered
             // to the thread that created it. If this method ran on that thread, the wait below
             // would block the reply it is waiting for.
@@ -59,7 +63,8 @@ namespace DrataFen
             // The 2000 ms allows for the companion's own wait: one 400 ms tick to nudge the
             // pointer and a second to answer empty, about 800 ms in all. A failed send or a
             // timeout both count as nothing being dragged.
-            if (!Messages.Send(companion, Messages.Check, "", reply) || !answered.WaitOne(2000))
+            if (!Messages.IsOurs(companion) || !Messages.Send(companion, Messages.Check, token, reply)
+                || !answered.WaitOne(2000))
                 return "drag-none";
 
             string[] files = dragged;
@@ -117,8 +122,12 @@ namespace DrataFen
 
         private void Answered(string text)
         {
-            // The companion sends an empty string for "nothing caught", and this becomes null.
-            // Otherwise it is one path per line.
+            // The companion's reply starts with the check's token on a line of its own.
+            string asked = token + "\n";
+            if (!text.StartsWith(asked, StringComparison.Ordinal)) return;
+            text = text.Substring(asked.Length);
+            // After it, the companion sends an empty string for "nothing caught", and this becomes
+            // null. Otherwise it is one path per line.
             dragged = text.Length == 0 ? null : text.Split('\n');
             answered.Set();
         }
@@ -166,6 +175,7 @@ namespace DrataFen
         private readonly Timer wait = new Timer();
         private int waited;
         private IntPtr asker;
+        private string token;
         /// <summary>
         /// This starts true so that timer ticks and catches before any check send nothing.
         /// </summary>
@@ -191,11 +201,12 @@ namespace DrataFen
             };
         }
 
-        private void Received(int kind, IntPtr sender)
+        private void Received(int kind, string text, IntPtr sender)
         {
             if (kind == Messages.Check)
             {
                 asker = sender;
+                token = text;
                 answered = false;
                 waited = 0;
                 catcher.ShowUnderPointer();
@@ -225,7 +236,8 @@ namespace DrataFen
             wait.Stop();
             // Only hidden when nothing was caught; otherwise it still holds the drag.
             if (files == null || files.Length == 0) catcher.Hide();
-            Messages.Send(asker, Messages.Files, files == null ? "" : string.Join("\n", files), window.Handle);
+            Messages.Send(asker, Messages.Files, token + "\n" + (files == null ? "" : string.Join("\n", files)),
+                window.Handle);
         }
 
         private sealed class MessageWindow : NativeWindow
@@ -244,7 +256,7 @@ namespace DrataFen
                 if (message.Msg == Messages.CopyData
                     && (Messages.Read(message, Messages.Check, out text) || Messages.Read(message, Messages.End, out text)))
                 {
-                    owner.Received(Messages.Kind(message), message.WParam);
+                    owner.Received(Messages.Kind(message), text, message.WParam);
                     message.Result = new IntPtr(1);
                     return;
                 }
