@@ -62,7 +62,7 @@ namespace DrataFen {
                 string reason = null;
                 bool relayed = false;
                 // Retry until DrataFen is waiting at the other end.
-                SafeFileHandle handle = Port.Open(@"\\.\Global\com.melsavel.dratafen.agent", out error, false);
+                SafeFileHandle handle = Port.Open(Port.Agent, out error, false);
                 // Error 5 is access denied. Without an administrator token, the port is reached
                 // through DrataFen Tools' service instead, and that path is marked as relayed.
                 if (handle == null && error == 5 && !GuestExecutions.HasAdministratorToken) {
@@ -98,7 +98,7 @@ namespace DrataFen {
                     // Logs the first failure and then every twelfth one. With the 5-second wait
                     // below, that is about once a minute.
                     if (failures++ % 12 == 0) {
-                        Log.Write("can't open the port: can't open \\\\.\\Global\\com.melsavel.dratafen.agent (error "
+                        Log.Write("can't open the port: can't open " + Port.Agent + " (error "
                             + error + ")" + (reason != null ? "; " + reason : ""));
                     }
                     Thread.Sleep(5000);
@@ -189,15 +189,13 @@ namespace DrataFen {
             get {
                 // Space-separated tokens. The last four depend on this VM's state when the line is
                 // built.
-                string value =
-                    "image files drop restart dragout mcp agent-register exec exec-arch"
+                return "image files drop restart dragout mcp agent-register exec exec-arch"
                     + " exec-stream exec-long agent-resume account-check auto-sign-in cursor"
                     + " repair-display keep-3d apps-on-mac update-setup screenshot input pointer"
                     + (HostDrivers.CanInstall ? " host-drivers" : "")
                     + (GuestExecutions.HasAdministratorToken ? " exec-admin" : " standard-user")
                     + (Displays.ShowsSeveral() ? " displays" : "")
                     + (Displays.TabletSpansDesktop() ? " tablet-desktop" : "");
-                return value;
             }
         }
 
@@ -380,9 +378,9 @@ namespace DrataFen {
                 } else if (line == "drag-end") {
                     dragOut.End();
                 } else if (line.StartsWith("time ")) {
-                    long seconds;
-                    if (long.TryParse(line.Substring(5), out seconds))
-                        Log.Write("clock: " + Clock.Set(seconds));
+                    long milliseconds;
+                    if (long.TryParse(line.Substring(5), out milliseconds))
+                        Log.Write("clock: " + Clock.Set(milliseconds));
                 } else if (line == "shutdown" || line == "restart") {
                     bool reboot = line == "restart";
                     Log.Write(reboot ? "restarting, as DrataFen asked" : "shutting down, as DrataFen asked");
@@ -390,8 +388,8 @@ namespace DrataFen {
                 } else if (line.StartsWith("displays ")) {
                     string[] parts = line.Substring(9).Split(' ');
                     if (parts.Length >= 2) {
-                        int focused, count;
-                        if (int.TryParse(parts[0], out focused) && int.TryParse(parts[1], out count)
+                        int sequence, count;
+                        if (int.TryParse(parts[0], out sequence) && int.TryParse(parts[1], out count)
                             && count >= 1 && count <= 4 && parts.Length >= 2 + count * 5) {
                             Displays.Wanted[] wanted = new Displays.Wanted[count];
                             bool valid = true;
@@ -405,18 +403,18 @@ namespace DrataFen {
                             }
                             // The whole layout is applied only when every number parses. One bad
                             // value drops the whole line.
-                            if (valid) Log.Write("displays: " + Displays.Apply(focused, wanted));
+                            if (valid) Log.Write("displays: " + Displays.Apply(sequence, wanted));
                         }
                     }
                 } else if (line.StartsWith("display ")) {
-                    // 'display <index> <scale> [<frame>]'.
+                    // 'display <width> <height> [<scale>]'.
                     string[] parts = line.Substring(8).Split(' ');
-                    int index, scale;
-                    int frameIndex = 0;
-                    if (parts.Length >= 2 && int.TryParse(parts[0], out index) && int.TryParse(parts[1], out scale)) {
-                        // The frame is optional and stays 0 when it is missing or doesn't parse.
-                        if (parts.Length >= 3) int.TryParse(parts[2], out frameIndex);
-                        Log.Write("display: " + Displays.Apply(index, scale, frameIndex));
+                    int width, height;
+                    int scale = 0;
+                    if (parts.Length >= 2 && int.TryParse(parts[0], out width) && int.TryParse(parts[1], out height)) {
+                        // The scale is optional and stays 0 when it is missing or doesn't parse.
+                        if (parts.Length >= 3) int.TryParse(parts[2], out scale);
+                        Log.Write("display: " + Displays.Apply(width, height, scale));
                     }
                 } else if (line == "apps-on-mac-ports") {
                     string result = AppsOnMacPorts.Shared.PortsAnswer();
@@ -539,8 +537,8 @@ namespace DrataFen {
                     int number;
                     // A build that isn't a number drops the whole system line.
                     if (!Int32.TryParse(build, out number)) return null;
-                    string display = ((key.GetValue("DisplayVersion") as string
-                        ?? key.GetValue("ReleaseId") as string ?? "")).Trim();
+                    string display = (key.GetValue("DisplayVersion") as string
+                        ?? key.GetValue("ReleaseId") as string ?? "").Trim();
                     if (display.Length == 0 || display.IndexOf(' ') >= 0) display = "-";
                     object ubr = key.GetValue("UBR");
                     if (ubr is int) build += "." + (int)ubr;
@@ -632,7 +630,7 @@ namespace DrataFen {
             string[] parts = line.Split(' ');
             switch (parts[0]) {
                 case "put-begin":
-                    // 'put-begin <a> <b> <?> <size>': the fourth token is not read here.
+                    // 'put-begin <id> <purpose> <?> <size>': the fourth token is not read here.
                     if (parts.Length < 5) return "no a bad line";
                     return transfers.BeginPut(parts[1], parts[2], long.Parse(parts[4]));
                 case "put-dir":
