@@ -72,7 +72,7 @@ namespace DrataFen {
 
 		static string GpuDevice(out int activeCount) {
 			activeCount = 0;
-			string viostor = null;
+			string virtioDevice = null;
 			// At most 32 adapters are enumerated. The loop stops at the first index that
 			// EnumDisplayDevices rejects.
 			for (uint i = 0; i < 32; i++) {
@@ -87,10 +87,10 @@ namespace DrataFen {
 				// 1AF4:1050 is the virtio GPU PCI id. The last matching device seen wins.
 				if (display.DeviceID.StartsWith("PCI\\VEN_1AF4&DEV_1050",
 					StringComparison.OrdinalIgnoreCase)) {
-					viostor = display.DeviceName;
+					virtioDevice = display.DeviceName;
 				}
 			}
-			if (viostor == null) {
+			if (virtioDevice == null) {
 				string device = DrataFenDisplayDevice();
 				if (device != null) {
 					return device;
@@ -103,7 +103,7 @@ namespace DrataFen {
 					return path.Device;
 				}
 			}
-			return viostor;
+			return virtioDevice;
 		}
 
 		// Every display path, with whether the virtio GPU driver
@@ -111,13 +111,13 @@ namespace DrataFen {
 		static List<DisplayPath> GpuPaths(bool all) {
 			List<DisplayPath> paths = new List<DisplayPath>();
 			HashSet<string> gpuDevices = GpuDevices();
-			WithConfiguration(all, delegate(IntPtr paths2, uint pathCount,
-				IntPtr modes2, uint modeCount) {
+			WithConfiguration(all, delegate(IntPtr pathArray, uint pathCount,
+				IntPtr modeArray, uint modeCount) {
 				for (int i = 0; i < pathCount; i++) {
 					// Each DISPLAYCONFIG_PATH_INFO entry is 72 bytes. Offsets used here: 0 and 4
 					// hold the source adapter LUID, 8 the source id, 12 the source mode index, 28
 					// the target id, 60 targetAvailable, 68 the path flags.
-					IntPtr path = paths2 + i * PathSize;
+					IntPtr path = pathArray + i * PathSize;
 					string device = SourceDevice(path);
 					paths.Add(new DisplayPath {
 						Gpu = device != null && gpuDevices.Contains(device),
@@ -193,7 +193,7 @@ namespace DrataFen {
 			// Flag 1 asks for all paths, 2 for active paths only. Both GetDisplayConfigBufferSizes
 			// and QueryDisplayConfig must receive the same flags, or the buffer sizes will not
 			// match.
-			uint flags = (uint)(all ? 1 : 2);
+			uint flags = all ? 1u : 2u;
 			uint pathCount, modeCount;
 			if (GetDisplayConfigBufferSizes(flags,
 				out pathCount, out modeCount) != 0) {
@@ -314,7 +314,7 @@ namespace DrataFen {
 			// 128 is SDC_APPLY. 8 is SDC_TOPOLOGY_EXTERNAL and 1 is SDC_TOPOLOGY_INTERNAL. No path
 			// arrays are passed, so Windows applies its stored topology.
 			uint flags = 128u |
-				(uint)(DrataFenDisplayDevice() != null ? 8 : 1);
+				(DrataFenDisplayDevice() != null ? 8u : 1u);
 			int result = SetDisplayConfig(0, IntPtr.Zero, 0, IntPtr.Zero,
 				flags);
 			Log.Write("one display (" + result + ")");
@@ -453,13 +453,13 @@ namespace DrataFen {
 		// that went, for the log.
 		static string ShowWanted() {
 			HashSet<string> gpuDevices = GpuDevices();
-			return Describe(WithConfiguration(true, delegate(IntPtr paths2,
-				uint pathCount, IntPtr modes2, uint modeCount) {
+			return Describe(WithConfiguration(true, delegate(IntPtr pathArray,
+				uint pathCount, IntPtr modeArray, uint modeCount) {
 				List<int> entries = new List<int>();
 				List<int> chosen = new List<int>();
 				HashSet<int> used = new HashSet<int>();
 				for (int i = 0; i < pathCount; i++) {
-					if (IsGpu(paths2 + i * PathSize, gpuDevices)) {
+					if (IsGpu(pathArray + i * PathSize, gpuDevices)) {
 						entries.Add(i);
 					}
 				}
@@ -473,7 +473,7 @@ namespace DrataFen {
 					// source is not taken yet. Each source may drive only one chosen path.
 					foreach (int pass in new int[] { 0, 1, 2 }) {
 						foreach (int entry in entries) {
-							IntPtr path = paths2 + entry * PathSize;
+							IntPtr path = pathArray + entry * PathSize;
 							int source = Marshal.ReadInt32(path, 8);
 							if (Marshal.ReadInt32(path, 28) != i ||
 								Marshal.ReadInt32(path, 60) == 0 ||
@@ -497,7 +497,7 @@ namespace DrataFen {
 					}
 					if (best >= 0) {
 						used.Add(Marshal.ReadInt32(
-							paths2 + best * PathSize, 8));
+							pathArray + best * PathSize, 8));
 						chosen.Add(best);
 					}
 				}
@@ -506,12 +506,12 @@ namespace DrataFen {
 					// display connected".
 					return -2;
 				}
-				IntPtr paths3 = Marshal.AllocHGlobal(chosen.Count * PathSize);
+				IntPtr chosenPaths = Marshal.AllocHGlobal(chosen.Count * PathSize);
 				try {
 					for (int i = 0; i < chosen.Count; i++) {
 						byte[] path = new byte[PathSize];
-						Marshal.Copy(paths2 + chosen[i] * PathSize, path, 0, PathSize);
-						IntPtr target = paths3 + i * PathSize;
+						Marshal.Copy(pathArray + chosen[i] * PathSize, path, 0, PathSize);
+						IntPtr target = chosenPaths + i * PathSize;
 						Marshal.Copy(path, 0, target, PathSize);
 						if ((Marshal.ReadInt32(target, 68) & Active) == 0) {
 							// A path switched on here has no mode yet. Index -1 in both the source
@@ -525,10 +525,10 @@ namespace DrataFen {
 					// 1696 is 0x6A0: apply, use the supplied config, save to database, and allow
 					// changes. The full mode array is passed, so modes that chosen paths refer to
 					// by index stay valid.
-					return SetDisplayConfig((uint)chosen.Count, paths3,
-						modeCount, modes2, 1696u);
+					return SetDisplayConfig((uint)chosen.Count, chosenPaths,
+						modeCount, modeArray, 1696u);
 				} finally {
-					Marshal.FreeHGlobal(paths3);
+					Marshal.FreeHGlobal(chosenPaths);
 				}
 			}));
 		}
@@ -554,11 +554,11 @@ namespace DrataFen {
 					IntPtr.Zero, 0x40000000u, IntPtr.Zero);
 			}
 			HashSet<string> gpuDevices = GpuDevices();
-			int result = WithConfiguration(false, delegate(IntPtr paths2,
-				uint pathCount, IntPtr modes2, uint modeCount) {
+			int result = WithConfiguration(false, delegate(IntPtr pathArray,
+				uint pathCount, IntPtr modeArray, uint modeCount) {
 				bool changed = false;
 				for (int i = 0; i < pathCount; i++) {
-					IntPtr path = paths2 + i * PathSize;
+					IntPtr path = pathArray + i * PathSize;
 					int target = Marshal.ReadInt32(path, 28);
 					uint mode = (uint)Marshal.ReadInt32(path, 12);
 					if (!IsGpu(path, gpuDevices) || target >= wanted.Length ||
@@ -569,7 +569,7 @@ namespace DrataFen {
 					// the X position and 32 the Y position. A path whose mode index is past
 					// modeCount (for example 0xFFFFFFFF when no mode is set) is skipped before
 					// this line.
-					IntPtr modeInfo = modes2 + (int)mode * ModeSize;
+					IntPtr modeInfo = modeArray + (int)mode * ModeSize;
 					Wanted want = wanted[target];
 					if (want.Width <= 0) {
 						continue;
@@ -590,7 +590,7 @@ namespace DrataFen {
 					// already matched, so nothing was applied.
 					return 1;
 				}
-				return SetDisplayConfig(pathCount, paths2, modeCount, modes2,
+				return SetDisplayConfig(pathCount, pathArray, modeCount, modeArray,
 					1696u);
 			});
 			if (result == 1) {
@@ -605,15 +605,15 @@ namespace DrataFen {
 		static void QueueLayout() {
 			List<string> entries = new List<string>();
 			HashSet<string> gpuDevices = GpuDevices();
-			WithConfiguration(false, delegate(IntPtr paths2, uint pathCount,
-				IntPtr modes2, uint modeCount) {
+			WithConfiguration(false, delegate(IntPtr pathArray, uint pathCount,
+				IntPtr modeArray, uint modeCount) {
 				for (int i = 0; i < pathCount; i++) {
-					IntPtr path = paths2 + i * PathSize;
+					IntPtr path = pathArray + i * PathSize;
 					uint mode = (uint)Marshal.ReadInt32(path, 12);
 					if (!IsGpu(path, gpuDevices) || mode >= modeCount) {
 						continue;
 					}
-					IntPtr modeInfo = modes2 + (int)mode * ModeSize;
+					IntPtr modeInfo = modeArray + (int)mode * ModeSize;
 					entries.Add(
 						Marshal.ReadInt32(path, 28) + " " +
 						Marshal.ReadInt32(modeInfo, 28) + " " +
@@ -783,7 +783,7 @@ namespace DrataFen {
 						Low = (uint)Marshal.ReadInt32(path, 0),
 						High = Marshal.ReadInt32(path, 4),
 					};
-					uint device = (uint)Marshal.ReadInt32(path, 8);
+					uint source = (uint)Marshal.ReadInt32(path, 8);
 					// With the DrataFen display every GPU path qualifies, so the first GPU path found
 					// gets the scale, whatever the target.
 					if (Marshal.ReadInt32(path, 28) == target || all) {
@@ -794,7 +794,7 @@ namespace DrataFen {
 							info.Header.Type = -3;
 							info.Header.Size = Marshal.SizeOf(typeof(GetScale));
 							info.Header.Adapter = adapter;
-							info.Header.Id = device;
+							info.Header.Id = source;
 							if (DisplayConfigGetDeviceInfo(ref info) != 0) {
 								return "no scale info";
 							}
@@ -810,21 +810,21 @@ namespace DrataFen {
 							// The step is clamped to what the driver allows. The reported percent
 							// is read back from offset plus the clamped step, so it may differ
 							// from the percent asked for.
-							int wanted = Math.Max(info.Minimum,
+							int step = Math.Max(info.Minimum,
 								Math.Min(info.Maximum, index - offset));
-							if (wanted == info.Current) {
+							if (step == info.Current) {
 								return "scale " + percent + "% already";
 							}
 							SetScale set = new SetScale();
 							set.Header.Type = -4;
 							set.Header.Size = Marshal.SizeOf(typeof(SetScale));
 							set.Header.Adapter = adapter;
-							set.Header.Id = device;
-							set.Scale = wanted;
+							set.Header.Id = source;
+							set.Scale = step;
 							int result = DisplayConfigSetDeviceInfo(ref set);
 							return result == 0 ?
 								"scale " + Scales[Math.Min(Scales.Length - 1,
-								offset + wanted)] + "%" :
+								offset + step)] + "%" :
 								"scale failed: " + result;
 						}
 					}
