@@ -1,9 +1,7 @@
 using System;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 
@@ -19,7 +17,7 @@ namespace DrataFen {
 
 		public static SafeFileHandle Open(string name, out int error, bool overlapped = false) {
 			// Read and write access, opened only if it exists, with overlapped I/O on request.
-			SafeFileHandle handle = CreateFile(name, 0xC0000000U, 0U, IntPtr.Zero, 3U, (uint)(overlapped ? 0x40000000 : 0), IntPtr.Zero);
+			SafeFileHandle handle = CreateFile(name, 0xC0000000U, 0U, IntPtr.Zero, 3U, overlapped ? 0x40000000U : 0U, IntPtr.Zero);
 			error = handle.IsInvalid ? Marshal.GetLastWin32Error() : 0;
 			if (!handle.IsInvalid) {
 				return handle;
@@ -53,7 +51,7 @@ namespace DrataFen {
 				if (here < 0) {
 					bool vm = false;
 					try {
-						using (Microsoft.Win32.RegistryKey bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS")) {
+						using (RegistryKey bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS")) {
 							vm = bios != null &&
 								"Microsoft Corporation".Equals(bios.GetValue("SystemManufacturer")) &&
 								"Virtual Machine".Equals(bios.GetValue("SystemProductName"));
@@ -82,25 +80,24 @@ namespace DrataFen {
 			public override SocketAddress Serialize() {
 				// 36 bytes: the family, a 16-byte VM id at offset 4 and a 16-byte service id at
 				// offset 20.
-				SocketAddress b = new SocketAddress(HyperV, 36);
-				byte[] i;
-				i = vm.ToByteArray();
-				for (int x = 0; x < 16; x++) b[4 + x] = i[x];
-				i = service.ToByteArray();
-				for (int x = 0; x < 16; x++) b[20 + x] = i[x];
-				return b;
+				SocketAddress address = new SocketAddress(HyperV, 36);
+				byte[] id = vm.ToByteArray();
+				for (int x = 0; x < 16; x++) address[4 + x] = id[x];
+				id = service.ToByteArray();
+				for (int x = 0; x < 16; x++) address[20 + x] = id[x];
+				return address;
 			}
 
 			public override EndPoint Create(SocketAddress address) {
-				byte[] g = new byte[16];
+				byte[] id = new byte[16];
 				for (int x = 0; x < 16; x++) {
-					g[x] = address[4 + x];
+					id[x] = address[4 + x];
 				}
-				Guid vm = new Guid(g);
+				Guid vm = new Guid(id);
 				for (int x = 0; x < 16; x++) {
-					g[x] = address[20 + x];
+					id[x] = address[20 + x];
 				}
-				return new Address(vm, new Guid(g));
+				return new Address(vm, new Guid(id));
 			}
 		}
 
