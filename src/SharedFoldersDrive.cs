@@ -207,7 +207,7 @@ namespace DrataFen {
             string msi = Msi();
             if (!downloaded) {
                 Say("downloading " + has);
-                Log.Write("shared folders: downloading WinFsp, https://github.com/winfsp/winfsp/releases/download/v2.2B5/winfsp-2.2.26286.msi");
+                Log.Write("shared folders: downloading WinFsp, " + Url);
                 int got = Download(msi, out why);
                 if (got != 0) { Delete(msi); return "download"; }
                 // A wrong file is deleted so the next pass downloads again instead of trusting it.

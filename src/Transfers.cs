@@ -57,8 +57,7 @@ namespace DrataFen {
 		}
 
 		public void PutFolder(string encoded) {
-			string place = Place(encoded);
-			Directory.CreateDirectory(place);
+			Directory.CreateDirectory(Place(encoded));
 		}
 
 		public void PutFile(string encoded, long modified) {
